@@ -159,14 +159,14 @@ internal static class Perf
         // to be valid.
         bool gc = heapBefore > 0 && heap > 0 && heap < heapBefore - (1L << 20);
         int g = g0 - g0Before + (g1 - g1Before) + (g2 - g2Before);
-        bool combat = st is GameController.EGameState.Game or GameController.EGameState.Combat_Paused or GameController.EGameState.Combat_LevelUp;
-        if (h > maxHooks && st == GameController.EGameState.Game) maxHooks = h;
-        DebugOverlay.Frame(dt, frameSum * Ms, h, st == GameController.EGameState.Game && dt > 0.05f);
-        // 50 ms is the hitch threshold. The counters move only in Game, while logging also covers
+        bool combat = st is GameController.EGameState.ExecutingCore or GameController.EGameState.PausedCore or GameController.EGameState.Combat_LevelUp;
+        if (h > maxHooks && st == GameController.EGameState.ExecutingCore) maxHooks = h;
+        DebugOverlay.Frame(dt, frameSum * Ms, h, st == GameController.EGameState.ExecutingCore && dt > 0.05f);
+        // 50 ms is the hitch threshold. The counters move only in ExecutingCore, while logging also covers
         // the paused and level-up states.
         if (dt > 0.05f & combat)
         {
-            if (st == GameController.EGameState.Game)
+            if (st == GameController.EGameState.ExecutingCore)
             {
                 hitches++;
                 if (gc) hitchesGc++;

@@ -1568,8 +1568,10 @@ namespace DamageTracker
 
             static void Prefix(GroundZone __instance, out bool __state)
             {
+                if (!Real.Is<GroundZone>(__instance)) { __state = false; return; }
+                H(Tracker.Hk.ZoneTick);
                 // EnterZone may decline, and Leave is called only when it accepted.
-                __state = Real.Is<GroundZone>(__instance) && Tracker.EnterZone(__instance);
+                __state = Tracker.EnterZone(__instance);
             }
 
             static void Finalizer(bool __state) { if (__state) { Tracker.Leave(); } }

@@ -54,8 +54,8 @@ internal static class Hud
     public static void OnGUI()
     {
         var st = Tracker.State;
-        bool shop = st == GameController.EGameState.Mission_Failed || st == GameController.EGameState.Mission_NewHighScore;
-        if (!Settings.Enabled.Value || Tracker.Run == null || (st != GameController.EGameState.Mission_Running && (!shop || !Settings.ShowInShop.Value)))
+        bool shop = st == GameController.EGameState.DropPod;
+        if (!Settings.Enabled.Value || Tracker.Run == null || (st != GameController.EGameState.ExecutingCore && (!shop || !Settings.ShowInShop.Value)))
         {
             Release();
             return;
@@ -639,7 +639,7 @@ internal static class Hud
         {
             // The drag cue and the lock state.
             float isz = Mathf.Round(Settings.NumberSize.Value * 0.8f);
-            Icons.Draw(new Rect(x + 2, y + 4, isz, isz), Icons.Get(locked ? Ico.Lock : Ico.Info), Txt.Dim);
+            Icons.Draw(new Rect(x + 2, y + 4, isz, isz), Icons.Get(locked ? Ico.Lock : Ico.Spread), Txt.Dim);
             st.Draw(new Rect(x + isz + 8, y, w - isz - 10, 20), locked
                 ? "The meter is locked in place. Hover anything for details."
                 : "Drag and drop to reposition the meter. Hover anything for details.", st.Small, st.SmallD);

@@ -165,7 +165,7 @@ internal static class Icons
   // A colour the row uses to show state. Raw icons ignore colour and keep
   // their own, taking only the alpha as opacity. The outline is a black
   // halo sized to the icon.
-  public static void Draw(Rect r, Icon i, Color tint, bool outline)
+  public static void Draw(Rect r, Icon i, Color tint, bool outline = false)
   {
     if (i == null) return;
     Texture t = i.Tex;
@@ -359,8 +359,8 @@ internal static class Icons
       if (scans >= 3 || Time.unscaledTime < nextScan) return;
       // Waiting a few seconds after the run starts keeps the pause of
       // listing all sprites out of the opening moments of play.
-      if (state == GameController.EGameState.Playing && Tracker.Clock < 5f) return;
-      if (state != GameController.EGameState.Playing
+      if (state == GameController.EGameState.ExecutingCore && Tracker.Clock < 5f) return;
+      if (state != GameController.EGameState.ExecutingCore
         && state != GameController.EGameState.MainMenu
         && state != GameController.EGameState.DropPod) return;
       nextScan = Time.unscaledTime + 30f;

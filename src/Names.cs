@@ -94,8 +94,8 @@ internal static class Names
     {
         switch (c)
         {
-            case ECoreRunEndCondition.Success: return 0;
-            case ECoreRunEndCondition.Failure: return 1;
+            case ECoreRunEndCondition.NONE: return 0;
+            case ECoreRunEndCondition.PLAYER_DEAD: return 1;
             case ECoreRunEndCondition.MissedDropPod: return 2;
             case ECoreRunEndCondition.Abandoned: return 3;
             // Logs once per value. The -1 reads as "no result" in Result(int).
@@ -154,10 +154,10 @@ internal static class Names
     {
         switch (s)
         {
-            case EDamageSource.Rifle: return 0;
-            case EDamageSource.MeleeWeapon: return 1;
-            case EDamageSource.BulletImpact: return 2;
-            case EDamageSource.Grenade: return 3;
+            case EDamageSource.Projectile: return 0;
+            case EDamageSource.StatusEffect: return 1;
+            case EDamageSource.Explosion: return 2;
+            case EDamageSource.GroundZone: return 3;
             case EDamageSource.Burn: return 4;
             case EDamageSource.HazardZone: return 5;
             case EDamageSource.ChargeDamage: return 6;

@@ -68,10 +68,10 @@ public class Driver : MonoBehaviour
         float now = Time.unscaledTime;
         var st = Tracker.State;
 
-        // Warm-up happens once, on a Repaint, after 3 s, and outside the None, Game and
-        // Combat_Paused states.
-        if (!warmed && st != GameController.EGameState.None && st != GameController.EGameState.Game
-            && st != GameController.EGameState.Combat_Paused && now > 3f && Event.current.type == EventType.Repaint)
+        // Warm-up happens once, on a Repaint, after 3 s, and outside the None, ExecutingCore and
+        // PausedCore states.
+        if (!warmed && st != GameController.EGameState.None && st != GameController.EGameState.ExecutingCore
+            && st != GameController.EGameState.PausedCore && now > 3f && Event.current.type == EventType.Repaint)
         {
             warmed = true;
             try { Hud.Warm(); } catch (Exception e) { Guard.Fail("Warm up", e); }
@@ -100,7 +100,7 @@ public class Driver : MonoBehaviour
 
     void OnApplicationQuit()
     {
-        // A run still open at quit goes through OnState as empty_meta.
-        if (Tracker.Run != null) Tracker.OnState(GameController.EGameState.empty_meta);
+        // A run still open at quit goes through OnState as ExitingCore.
+        if (Tracker.Run != null) Tracker.OnState(GameController.EGameState.ExitingCore);
     }
 }

@@ -697,7 +697,7 @@ namespace DamageTracker
             TipData tip = new TipData
             {
                 Title = which == 0 ? "All Sources" : "Player Only",
-                Icon = Icons.Get(which == 0 ? Ico.Kind : Ico.Player),
+                Icon = Icons.Get(which == 0 ? Ico.Dps : Ico.Dodge),
             };
             if (which == 0)
             {
@@ -3018,7 +3018,7 @@ namespace DamageTracker
             ox = Mathf.Round((sw - 1600f * u) / 2f);
             oy = Mathf.Round((sh - 900f * u) / 2f);
             Gfx.Fill(new Rect(0f, 0f, sw, sh), A(PageBg, 1f));
-            Texture holo = Icons.DecoTex(Deco.Holo);
+            Texture holo = Icons.DecoTex(Deco.Reward);
             if (holo != null)
             {
                 float cl = Mathf.Max(sw / holo.width, sh / holo.height);

@@ -674,9 +674,9 @@ namespace DamageTracker
         {
             EKillScoreFamily f;
             try { f = e.KillScoreFamily; } catch (Exception) { return; }
-            if (f == EKillScoreFamily.LOOTBUG) { Run.Stats.Lootbugs++; return; }
+            if (f == EKillScoreFamily.FoundLootbugs) { Run.Stats.Lootbugs++; return; }
             // A golden lootbug counts as a lootbug too.
-            if (f == EKillScoreFamily.GOLDEN_LOOTBUG) { Run.Stats.Lootbugs++; Run.Stats.Golden++; }
+            if (f == EKillScoreFamily.FoundGoldenLootbugs) { Run.Stats.Lootbugs++; Run.Stats.Golden++; }
         }
 
         // === Exploders going off ===
