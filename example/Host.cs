@@ -86,18 +86,21 @@ public static class Host
     /// <summary>The labels of the last repaint as lines of text, top to bottom, left to right.</summary>
     public static string Screen()
     {
+        // The outline's copies stand a pixel or two around each label; the label itself is drawn last.
+        var labels = new List<GUI.Drawn>();
+        for (int i = Drawn.Count - 1; i >= 0; i--)
+        {
+            var d = Drawn[i];
+            if (!string.IsNullOrWhiteSpace(d.Text) && !labels.Any(k => k.Text == d.Text && Math.Abs(k.Rect.x - d.Rect.x) < 4f && Math.Abs(k.Rect.y - d.Rect.y) < 4f)) labels.Add(d);
+        }
+        labels = labels.OrderBy(d => d.Rect.center.y).ToList();
         var sb = new StringBuilder();
-        var labels = Drawn.Where(d => !string.IsNullOrWhiteSpace(d.Text)).OrderBy(d => d.Rect.center.y).ToList();
         for (int i = 0; i < labels.Count;)
         {
             float y = labels[i].Rect.center.y;
             var line = labels.Skip(i).TakeWhile(d => d.Rect.center.y - y < 4f).ToList();
             i += line.Count;
-            // Shadow and outline copies of a label stand a pixel or two off it.
-            var kept = new List<GUI.Drawn>();
-            foreach (var d in line.OrderBy(d => d.Rect.x))
-                if (!kept.Any(k => k.Text == d.Text && Math.Abs(k.Rect.x - d.Rect.x) < 4f)) kept.Add(d);
-            sb.AppendLine(string.Join("  ", kept.Select(k => k.Text)));
+            sb.AppendLine(string.Join("  ", line.OrderBy(d => d.Rect.x).Select(d => d.Text)));
         }
         return sb.ToString();
     }

@@ -121,7 +121,7 @@ public class StatusEffectHandler : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public IEnumerator IEFrozen() { return new _IEFrozen_d__12 { __4__this = this }; }
 
-    public sealed class _IEFrozen_d__12 : IEnumerator
+    public sealed class _IEFrozen_d__12 : Il2CppSystem.Object, IEnumerator
     {
         int step;
         public StatusEffectHandler __4__this { get; set; }

@@ -30,7 +30,7 @@ public class EscortMissionHandler : MonoBehaviour
     /// <summary>The robot's shockwave: one hit on its first step.</summary>
     public IEnumerator BobbyShockwave(Entity target, long damage) { return new _BobbyShockwave_d__7 { target = target, damage = damage }; }
 
-    public sealed class _BobbyShockwave_d__7 : IEnumerator
+    public sealed class _BobbyShockwave_d__7 : Il2CppSystem.Object, IEnumerator
     {
         public Entity target;
         public long damage;

@@ -195,7 +195,7 @@ namespace Assets.Scripts.SkillSystem.Artifacts
         /// <summary>One shot at the target per step, while it lives.</summary>
         public IEnumerator Barrage(Enemy target, long damage) { return new _Barrage_d__9 { __4__this = this, target = target, damage = damage }; }
 
-        public sealed class _Barrage_d__9 : IEnumerator
+        public sealed class _Barrage_d__9 : Il2CppSystem.Object, IEnumerator
         {
             public TurretArtifactTrigger __4__this { get; set; }
             public Enemy target;
