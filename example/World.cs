@@ -48,19 +48,22 @@ public sealed class World
         long d = w.GetTotalDamage(out bool crit, e);
         long before = e.CurrentHP;
         e.TakeDamage(d, crit, w.DamageType, true, EDamageSource.Projectile, Player);
-        w.TrackedTotalDamage += System.Math.Min(d, before);
+        w.TrackedTotalDamage += System.Math.Max(0, System.Math.Min(d, before));
         return d;
     }
 
     /// <summary>Time passes in the dive: frames run and the weapons' own counters follow.</summary>
     public void Play(float seconds, float dt = 0.1f)
     {
-        foreach (var w in Weapons)
+        for (float t = 0; t < seconds - 1e-4f; t += dt)
         {
-            w.TrackedTime += seconds * Time.timeScale;
-            w.TrackedDPS = w.TrackedTime > 0 ? w.TrackedTotalDamage / w.TrackedTime : 0;
+            foreach (var w in Weapons)
+            {
+                w.TrackedTime += dt * Time.timeScale;
+                w.TrackedDPS = w.TrackedTotalDamage / w.TrackedTime;
+            }
+            Host.Frame(dt);
         }
-        Host.Play(seconds, dt);
     }
 
     /// <summary>The run ends, the run is left (finished and saved) and the end screen shows.</summary>
