@@ -1617,7 +1617,7 @@ namespace DamageTracker
             if (r == Run) PlaceLooseStatus(r);
             // Damage in the ledger categories summed here that weapons and contexts do not account
             // for goes to Other Sources. A remainder of one or less is ignored.
-            double rest = CatSum[0] + CatSum[2] + CatSum[3] + CatSum[9] - weapons - ctxSum;
+            double rest = CatSum[0] + CatSum[2] + CatSum[3] - weapons - ctxSum;
             double loose = 0;
             for (int t = 1; t < 6; t++) loose += Math.Max(0, Loose[t]);
             if (rest > 1 || loose >= 1 || LooseFrozen > 0)
