@@ -665,7 +665,7 @@ internal static class Hud
         UnityEngine.GUI.color = guiW;
 
         // Tooltips
-        if (hoverKind >= 0)
+        if (idle && hoverKind >= 0)
         {
             // The tooltip is drawn in screen pixels, so scale it with the panel's scale too.
             Rect hr = new Rect(hoverRect.x * sc, hoverRect.y * sc, hoverRect.width * sc, hoverRect.height * sc);
