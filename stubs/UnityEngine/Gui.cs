@@ -32,7 +32,8 @@ namespace UnityEngine
 
         public static void Label(Rect position, string text, GUIStyle style) { Record(position, text, null, style.normal.textColor * contentColor * color); }
         public static void Label(Rect position, GUIContent content, GUIStyle style) { style.Draw(position, content, false, false, false, false); }
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect) { Record(position, null, image, color); }
+        /// <summary>Passes the texture's native pointer on as the engine call does, so a lost texture throws.</summary>
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect) { _ = image?.Pointer; Record(position, null, image, color); }
 
         /// <summary>Later rects are relative to this one until EndGroup (no clipping here).</summary>
         public static void BeginGroup(Rect position, GUIContent content, GUIStyle style)

@@ -106,9 +106,10 @@ namespace UnityEngine
 
     public static class Graphics
     {
-        /// <summary>Nearest sampling: the source uv is offset + scale * the destination uv. Leaves dest active.</summary>
+        /// <summary>Nearest sampling: the source uv is offset + scale * the destination uv. Leaves dest active. A lost source throws, as in the engine.</summary>
         public static void Blit(Texture source, RenderTexture dest, Vector2 scale, Vector2 offset)
         {
+            _ = source.Pointer;
             for (int y = 0; y < dest.height; y++)
             {
                 int sy = Mathf.Clamp((int)MathF.Floor((offset.y + scale.y * (y + 0.5f) / dest.height) * source.height), 0, source.height - 1);
