@@ -16,6 +16,7 @@ namespace DamageTracker
     {
         public static Run Run;
         public static Run Last;       // the most recent kept run, for the overlay when nothing is recording
+        static Run ended;             // the run that finished last, kept or not: a result that comes after it is its own
         public static GameController Gc;
         public static RunStateManager Rsm;
         public static MinionGrower Grower;
@@ -213,7 +214,7 @@ namespace DamageTracker
 
         static void Finish()
         {
-            var r = Run;
+            var r = ended = Run;
             Settle();                             // nothing must be owed to a frame the run never reaches
             SettleEnv();
             // Exploders still waiting count as baited before the final totals.
@@ -1006,7 +1007,7 @@ namespace DamageTracker
 
         public static void RunEnded(ECoreRunEndCondition c)
         {
-            var r = Run ?? Last;
+            var r = Run ?? ended;
             if (r == null) return;
             if (Settings.DebugLog.Value) Plugin.L.LogInfo($"Run ended: {c}");
             // A later NONE report does not overwrite a result already set.
@@ -1017,14 +1018,14 @@ namespace DamageTracker
         public static void RunOutro(ECoreRunEndCondition c)
         {
             if (Settings.DebugLog.Value) Plugin.L.LogInfo($"Run outro: {c}");
-            var r = Run ?? Last;
+            var r = Run ?? ended;
             if (r != null && c != ECoreRunEndCondition.NONE) SetResult(r, Names.Result(c));
         }
 
         public static void EndScreenShown(ECoreRunEndCondition c, bool isWin)
         {
             if (Settings.DebugLog.Value) Plugin.L.LogInfo($"End screen: {c}, {(isWin ? "win" : "not a win")}");
-            var r = Run ?? Last;
+            var r = Run ?? ended;
             if (r == null) return;
             // A win is stored as NONE's result. A non-win reported as NONE is stored as a player
             // death.
@@ -1037,8 +1038,8 @@ namespace DamageTracker
         {
             if (res < 0 || res == r.Result) return;
             r.Result = res;
-            // A result arriving after the run finished saves the kept run again with it.
-            if (r != Run && Settings.SaveRuns.Value) History.Save(r);
+            // A result arriving after the run finished saves it again, if it was kept.
+            if (r == Last && Settings.SaveRuns.Value) History.Save(r);
         }
 
         public static void Event(string kind, string text)
