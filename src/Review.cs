@@ -286,7 +286,7 @@ namespace DamageTracker
         }
 
         // The line a chip sits next to, dashed for the smaller sources that share one colour.
-        private static void LineKey(Rect r, Color c, int sib, float w)
+        internal static void LineKey(Rect r, Color c, int sib, float w)
         {
             if (sib == 0)
             {

@@ -109,14 +109,8 @@ namespace DamageTracker
             foreach (TipData.Line r in t.Rows)
             {
                 float m = y + lR / 2f;
-                if (r.Key)
-                {
-                    // Dashes of 7 on and 4 off, as Review.LineKey keys the chart lines.
-                    for (float d = x; d < x + sw; d += r.Dashed ? 11f * k : sw)
-                    {
-                        Gfx.Fill(new Rect(d, m - 1.5f * k, Mathf.Min(r.Dashed ? 7f * k : sw, x + sw - d), 3f * k), r.Tint);
-                    }
-                }
+                // Key rows come from the Review's graph, whose scale this is: keyed as its chips are.
+                if (r.Key) Review.LineKey(new Rect(x, m - 1.5f * k, sw, 3f * k), r.Tint, r.Dashed ? 1 : 0, 3f * k);
                 else if (r.Icon != null)
                 {
                     Icons.Draw(new Rect(x, m - sw / 2f, sw, sw), r.Icon, r.Tint);
