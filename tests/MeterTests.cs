@@ -12,13 +12,6 @@ public class MeterTests
     // The meter's corner at the default anchors (0.015, 0.26) of a 1920 x 1080 screen, and its lock badge.
     static readonly Vector2 Corner = new Vector2(28.8f, 280.8f), Lock = Corner + new Vector2(440 - 15, 15);
 
-    static World NewRun()
-    {
-        Screen.width = 1920;
-        Screen.height = 1080;
-        return Game.NewRun();
-    }
-
     static string[] Lines() => Host.Screen().Split(Environment.NewLine);
 
     // The label itself, drawn after its shadow copies.
@@ -47,7 +40,7 @@ public class MeterTests
     // Weapons A (6,000 damage, 100 DPS) and B (4,000, 150) make a run total of 10,000.
     static World TwoWeapons()
     {
-        var w = NewRun();
+        var w = Game.NewRun();
         var a = w.Weapon("Rifle A", EDamageType.Kinetic, 6000, 0);
         var b = w.Weapon("Torch B", EDamageType.Fire, 4000, 0);
         var e = w.Enemy(100000);
@@ -62,7 +55,7 @@ public class MeterTests
     [Fact]
     public void The_meter_shows_in_combat_and_the_shop_and_hides_by_its_settings()
     {
-        var w = NewRun();
+        var w = Game.NewRun();
         bool Shown() { Host.Frame(); return Host.Find("Damage") != null; }
         Assert.True(Shown());
         Settings.Enabled.Value = false;
@@ -114,7 +107,7 @@ public class MeterTests
     [Fact]
     public void Sources_without_damage_get_no_row_and_a_zero_run_total_gives_zero_shares()
     {
-        var w = NewRun();
+        var w = Game.NewRun();
         w.Weapon("Idle", EDamageType.Kinetic, 10);
         var counted = w.Weapon("Counted", EDamageType.Kinetic, 10);
         Settings.MinPercent.Value = 20;
@@ -127,7 +120,7 @@ public class MeterTests
     [Fact]
     public void The_chips_show_crit_rates_threat_and_depth()
     {
-        var w = NewRun();
+        var w = Game.NewRun();
         var gun = w.Weapon("Gun", EDamageType.Kinetic, 1, 0);
         var e = w.Enemy(100000);
         foreach (float chance in new[] { 0f, 0, 0, 0, 0, 0, 0, 1, 1, 2 }) { gun.CritChance = chance; w.Shoot(gun, e); }
@@ -140,7 +133,7 @@ public class MeterTests
     [Fact]
     public void The_status_panel_sorts_sizes_and_drops_minor_sources_by_its_settings()
     {
-        var w = NewRun();
+        var w = Game.NewRun();
         var a = w.Weapon("Torch A", EDamageType.Fire, 10, 0);
         var b = w.Weapon("Cryo B", EDamageType.Cryogenic, 10, 0);
         var h = new StatusEffectHandler();
@@ -198,7 +191,7 @@ public class MeterTests
     [Fact]
     public void Dragging_the_idle_meter_moves_it_and_the_lock_badge_holds_it()
     {
-        NewRun();
+        Game.NewRun();
         Time.timeScale = 0;
         Host.Play(0.3f);
         Assert.NotNull(Host.Find("Drag and drop to reposition the meter. Hover anything for details."));
