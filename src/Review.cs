@@ -2192,9 +2192,9 @@ namespace DamageTracker
                     spanNextB = sg.T1;
                     if (Clicked(r))
                     {
-                        v0 = sg.T0;
-                        // Zooming to a Depth always shows at least 10 s.
-                        v1 = Mathf.Max(sg.T1, sg.T0 + 10f);
+                        // Zooming to a Depth always shows at least 10 s, ending at the run's end at the latest.
+                        v1 = Mathf.Min(Mathf.Max(sg.T1, sg.T0 + 10f), D.Dur);
+                        v0 = Mathf.Max(0f, Mathf.Min(sg.T0, v1 - 10f));
                     }
                 }
             }
@@ -2290,8 +2290,8 @@ namespace DamageTracker
                     ShowTip(StageTip(sg), head);
                     if (Clicked(head))
                     {
-                        v0 = sg.T0;
-                        v1 = Mathf.Max(sg.T1, sg.T0 + 10f);
+                        v1 = Mathf.Min(Mathf.Max(sg.T1, sg.T0 + 10f), D.Dur);
+                        v0 = Mathf.Max(0f, Mathf.Min(sg.T0, v1 - 10f));
                     }
                 }
             }
@@ -3950,8 +3950,8 @@ namespace DamageTracker
                     ShowTip(StageTip(sg), tag);
                     if (Clicked(tag))
                     {
-                        v0 = sg.T0;
-                        v1 = Mathf.Max(sg.T1, sg.T0 + 10f);
+                        v1 = Mathf.Min(Mathf.Max(sg.T1, sg.T0 + 10f), D.Dur);
+                        v0 = Mathf.Max(0f, Mathf.Min(sg.T0, v1 - 10f));
                     }
                 }
             }

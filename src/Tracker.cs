@@ -1042,9 +1042,9 @@ namespace DamageTracker
             if (r == Last && Settings.SaveRuns.Value) History.Save(r);
         }
 
-        public static void Event(string kind, string text)
+        public static void Event(string kind, string text, Run r = null)
         {
-            var r = Run;
+            r ??= Run;
             if (r == null) return;
             // Objective and secondary events within 1.5 s collapse into one, with a secondary
             // replacing an objective.
@@ -1345,7 +1345,10 @@ namespace DamageTracker
             int n = Math.Min(r.Sources.Count, Want.Length);
             for (int t = 1; t < 6; t++)
             {
-                if (LooseRaw[t] < 1) continue;
+                // Statuses still waiting for this frame's pairing are left to Settle.
+                double free = LooseRaw[t];
+                foreach (var u in Pending) if (u.Type == t) free -= u.Raw;
+                if (free < 1) continue;
                 double want = 0;
                 for (int i = 0; i < n; i++)
                 {
@@ -1358,7 +1361,7 @@ namespace DamageTracker
                 // The no-source raw stacks are shared among weapons in proportion to how far their
                 // placed stacks fall short of their own count. Example: 30 raw loose against
                 // shortfalls of 40 and 20 places 20 and 10.
-                double give = Math.Min(LooseRaw[t], want);
+                double give = Math.Min(free, want);
                 // The pool's display-to-raw ratio carries over, so display figures shrink in step.
                 double ratio = Loose[t] / LooseRaw[t];
                 for (int i = 0; i < n; i++)
@@ -1617,10 +1620,11 @@ namespace DamageTracker
             // refreshes before clearing Run for this.
             if (r == Run) PlaceLooseStatus(r);
             // Damage in the ledger categories summed here that weapons and contexts do not account
-            // for goes to Other Sources. A remainder of one or less is ignored.
+            // for goes to Other Sources. A remainder of one or less leaves it no damage.
             double rest = CatSum[0] + CatSum[2] + CatSum[3] - weapons - ctxSum;
             double loose = 0;
             for (int t = 1; t < 6; t++) loose += Math.Max(0, Loose[t]);
+            if (rest <= 1 && untracked != null) untracked.Total = untracked.Dps = 0;
             if (rest > 1 || loose >= 1 || LooseFrozen > 0)
             {
                 untracked ??= Add("Other Sources", Kind.Untracked, new Color(0.65f, 0.55f, 0.8f));
@@ -1639,7 +1643,7 @@ namespace DamageTracker
             int stage = 0;
             try { if (Rsm != null) stage = Rsm.CurrentStageIndex; } catch (Exception) { }
             // Stage changes are noticed only at sample time.
-            if (stage != depth) { depth = stage; Event("stage", "Stage " + (stage + 1)); }
+            if (stage != depth) { depth = stage; Event("stage", "Stage " + (stage + 1), r); }
             var cum = new double[r.Sources.Count];
             for (int i = 0; i < cum.Length; i++) cum[i] = r.Sources[i].Total;
             // Run info is first read from a sample taken after one second.

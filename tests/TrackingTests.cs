@@ -74,6 +74,9 @@ public class TrackingTests
         Assert.Equal((0, 3, 0.5f, 150, 20, 100.0), (s4.Depth, s4.Threat, s4.Hp, s4.Gold, s4.Nitra, s4.Cum[0]));
         Assert.Equal(1, r.Samples.Last().Depth);
         Assert.Equal(new[] { "Stage 1", "Stage 2" }, r.Events.Where(v => v.Kind == "stage").Select(v => v.Text));
+        w.Rsm.CurrentStageIndex = 2;                           // the final sample sees the last depth change
+        w.Gc.UpdateGameState(S.ExitingCore);
+        Assert.Equal("Stage 3", r.Events.Last(v => v.Kind == "stage").Text);
         Assert.Equal(("EggHunt (endless)", "Crystalline Caverns", 2), (r.Mission, r.Biome, r.Hazard));
     }
 
@@ -149,6 +152,9 @@ public class TrackingTests
         Assert.Equal((9999.0, "Big Gun"), (r.Stats.BigHit, r.Stats.BigHitBy));
         Assert.Equal(r.Total, r.Sources.Sum(s => s.Total));    // nothing is counted twice
         Assert.NotNull(Host.Find("Other Sources"));
+        gun.TrackedTotalDamage += 500;                         // the game's counter catches up on the 500
+        w.Play(0.3f);
+        Assert.Equal(0, Src("Other Sources").Total);
     }
 
     [Fact]
@@ -259,5 +265,13 @@ public class TrackingTests
         Assert.Equal(2, r.Frozen);
         var other = Src("Other Sources");
         Assert.Equal((4.0, 1.0), (other.Status[5], other.Frozen));
+        // A loose stack that the meter's rebuild meets before the next frame pairs it is credited once.
+        b.Apply(EStatusEffect.Burn, 3);
+        torch.TrackStatusEffects(3);
+        Tracker.Refresh();
+        w.Play(0.2f);
+        b.Apply(EStatusEffect.Burn, 4);
+        w.Play(0.2f);
+        Assert.Equal((6.0, 4.0), (Src("Torch").Status[3], other.Status[3]));
     }
 }
