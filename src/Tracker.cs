@@ -1625,7 +1625,7 @@ namespace DamageTracker
             double loose = 0;
             for (int t = 1; t < 6; t++) loose += Math.Max(0, Loose[t]);
             if (rest <= 1 && untracked != null) untracked.Total = untracked.Dps = 0;
-            if (rest > 1 || loose >= 1 || LooseFrozen > 0)
+            if (rest > 1 || loose >= 1 || LooseFrozen > 0 || untracked != null)
             {
                 untracked ??= Add("Other Sources", Kind.Untracked, new Color(0.65f, 0.55f, 0.8f));
                 float alive = Math.Max(1f, Clock - untracked.First);

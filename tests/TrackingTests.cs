@@ -273,5 +273,13 @@ public class TrackingTests
         b.Apply(EStatusEffect.Burn, 4);
         w.Play(0.2f);
         Assert.Equal((6.0, 4.0), (Src("Torch").Status[3], other.Status[3]));
+        // Once the pool is placed and nothing is frozen, Other Sources shows the pool as it now is.
+        w = Game.NewRun();
+        torch = w.Weapon("Torch", EDamageType.Fire, 0);
+        new StatusEffectHandler().Apply(EStatusEffect.Burn, 4);
+        w.Play(0.5f);
+        torch.TrackStatusEffects(4);
+        w.Play(0.5f);
+        Assert.Equal((4.0, 0.0), (Src("Torch").Status[3], Src("Other Sources").Status[3]));
     }
 }
