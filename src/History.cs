@@ -227,9 +227,10 @@ internal static class History
 
     /// <summary>
     /// Backslashes are doubled before quotes are escaped, so the backslash added in front of a
-    /// quote is not doubled again.
+    /// quote is not doubled again. Control characters such as a newline or tab become \u escapes.
     /// </summary>
-    private static string Esc(string s) => (s ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"");
+    private static string Esc(string s) => System.Text.RegularExpressions.Regex.Replace((s ?? "").Replace("\\", "\\\\").Replace("\"", "\\\""),
+        @"[\x00-\x1f]", m => "\\u" + ((int)m.Value[0]).ToString("x4"));
 
     // ——— 读 ———
 

@@ -746,7 +746,10 @@ namespace DamageTracker
                 List<string> names = new List<string>();
                 try
                 {
-                    foreach (Type t in typeof(BiomeData).Assembly.GetTypes())
+                    Type[] types;
+                    try { types = typeof(BiomeData).Assembly.GetTypes(); }
+                    catch (ReflectionTypeLoadException e) { types = Array.FindAll(e.Types, delegate (Type x) { return x != null; }); }
+                    foreach (Type t in types)
                     {
                         // The part after the nine letters of "BiomeData" is the biome name, so a
                         // class named "BiomeDataGlacial" gives "Glacial".

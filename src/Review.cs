@@ -2749,11 +2749,11 @@ namespace DamageTracker
                 // Runs at Threat 0 leave only the background tint.
                 if (v > 0)
                 {
-                    // A run is drawn from the sample before it to the sample where Threat changes,
-                    // so each reading fills the interval leading up to it. Both ends are clamped
-                    // to the track.
+                    // A run is drawn from the sample before it to its own last sample, so each
+                    // reading fills the interval leading up to it. Both ends are clamped to the
+                    // track.
                     float x0 = Mathf.Round(Mathf.Max(track.x, xOf(start > 0 ? D.T[start - 1] : 0f)));
-                    float x1 = Mathf.Round(Mathf.Min(track.xMax, xOf(D.T[Mathf.Min(k, i1)])));
+                    float x1 = Mathf.Round(Mathf.Min(track.xMax, xOf(D.T[k - 1])));
                     // Height is relative to ThreatTop and capped at the full track. It is at least
                     // 2 px so Threat 1 stays visible.
                     float h = Mathf.Max(2f, Mathf.Round(span * Mathf.Min(1f, v / (float)D.ThreatTop)));

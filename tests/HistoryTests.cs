@@ -39,6 +39,7 @@ public class HistoryTests
     public void A_dive_played_from_the_start_is_read_back_from_its_file_with_the_same_figures()
     {
         var w = Game.NewRun();
+        w.Settings.BiomeData.DisplayName = "Crystalline\tCaverns\n";     // control characters in a game string
         var rifle = w.Weapon("Assault Rifle", EDamageType.Kinetic, 40);
         var torch = w.Weapon("Flamethrower", EDamageType.Fire, 25);
         var burn = new StatusEffectHandler();
@@ -71,6 +72,7 @@ public class HistoryTests
         Assert.Equal(0, saved.Result);
         Assert.Equal(1, saved.Stats.Golden);
         Assert.Single(saved.Stats.Bosses);
+        Assert.Equal("Crystalline\tCaverns\n", saved.Biome);
 
         // A run no file holds (not saved, or its file gone) still comes first.
         File.Delete(Path.Combine(Game.RunsDir, "run-" + last.Id + ".json"));
