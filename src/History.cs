@@ -207,8 +207,8 @@ internal static class History
         if (e.TryGetProperty("by", out var by))
             foreach (var kv in by.EnumerateObject()) p.TakenBy[kv.Name] = kv.Value.GetDouble();
         if (e.TryGetProperty("bf", out var bf))
-            foreach (var kv in bf.EnumerateArray())
-                p.Bosses.Add(new BossFight { Depth = kv[0].GetInt32(), Start = (float)kv[1].GetDouble(), End = (float)kv[2].GetDouble() });
+            foreach (var b in bf.EnumerateArray())
+                p.Bosses.Add(new BossFight { Depth = b[0].GetInt32(), Start = (float)b[1].GetDouble(), End = (float)b[2].GetDouble() });
         return p;
     }
 
@@ -267,10 +267,9 @@ internal static class History
 
         foreach (var sv in root.GetProperty("sources").EnumerateArray())
         {
-            var rgba = sv.GetProperty("c").GetString();
             // The bool result is ignored, so an unparsable colour leaves col as the out value the
             // parser sets.
-            ColorUtility.TryParseHtmlString(rgba, out var col);
+            ColorUtility.TryParseHtmlString(sv.GetProperty("c").GetString(), out var col);
             var s = new SourceRec
             {
                 Name = Names.Game(sv.GetProperty("n").GetString()),

@@ -2,13 +2,12 @@ using UnityEngine;
 
 namespace DamageTracker
 {
-    /// <summary>A loaded icon: the Texture plus whether to draw with a full-UV raw rect
-    /// or with preserved aspect.</summary>
+    /// <summary>A loaded icon: the Texture plus whether it keeps its own colours.</summary>
     internal sealed class Icon
     {
         public Texture Tex;
         /// <summary>
-        /// True draws stretched across the full rect; false keeps proportions.
+        /// True keeps the art's own colours and takes only the tint's alpha; false takes the tint.
         /// </summary>
         public bool Raw;
     }

@@ -3,15 +3,15 @@ using UnityEngine;
 
 namespace DamageTracker;
 
-/// <summary>A weapon/melee damage source. Environment damage is not a source; it goes on the Run.</summary>
+/// <summary>A damage source of any Kind: weapon, melee, artifact, DoT, environment group or Other Sources.</summary>
 internal sealed class SourceRec
 {
-    /// <summary>
-    /// Type starts at -1, outside the 0..5 range of Names.Damage indices.
-    /// </summary>
     public string Name;
     public Kind Kind;
     public Color Color;
+    /// <summary>
+    /// Type starts at -1, outside the 0..5 range of Names.Damage indices.
+    /// </summary>
     public int Type = -1;
     /// <summary>Index by EStatusEffect: 0 None, 1 Slow, 2 Stun, 3 Burn, 4 Shock, 5 Corrode, 6 Freeze.</summary>
     public double[] Status = new double[7];

@@ -51,7 +51,7 @@ namespace DamageTracker
         public static void LogOnce(string key, string text)
         { if (FirstTime(key)) Plugin.L.LogInfo(text); }
 
-        static double[,] Cat = new double[10, 6];     // [DmgTypes, type]
+        static double[,] Cat = new double[10, 6];     // [source, type]
         static readonly double[] CatSum = new double[10];
         static readonly SourceRec[] Dot = new SourceRec[6];
 
@@ -1187,18 +1187,18 @@ namespace DamageTracker
             if (type == 6) return;
             NextFrame();
             // Stack counts of a million or more add nothing to the raw figure.
-            double disp = stacks >= 1000000 ? 0 : stacks;
+            double raw = stacks >= 1000000 ? 0 : stacks;
             // Cold counts once per application in the status totals, whatever its stack count.
-            double st = type == 1 ? 1 : stacks;
+            double disp = type == 1 ? 1 : stacks;
             if (type == 1 && slowLogged < 6 && Settings.DebugLog.Value) { slowLogged++; Plugin.L.LogInfo($"Status Cold raw={stacks}"); }
             // Statuses spread between enemies count only in the spread totals, not in the global
             // count or on any source.
-            if (SpreadDepth > 0) { r.Spread[type] += st; return; }
-            r.StatusGlobal[type] += st;
+            if (SpreadDepth > 0) { r.Spread[type] += disp; return; }
+            r.StatusGlobal[type] += disp;
             var h = StatusCtx != null ? Weapon(StatusCtx) : null;
             if (h != null)
             {
-                Place(h, type, st, disp);
+                Place(h, type, disp, raw);
                 int k = type * 2 + (StatusOther ? 1 : 0);
                 if (!StatusSeen[k] && Settings.DebugLog.Value) { StatusSeen[k] = true; Plugin.L.LogInfo($"Status {Names.Status[type]} first applied through {(StatusOther ? "ApplyOtherStatusEffects" : "ApplyStatusEffects")} by {h.Name}"); }
                 return;
@@ -1207,15 +1207,15 @@ namespace DamageTracker
             {
                 // A context takes a status only if it has no damage type or the status belongs to
                 // its type. Otherwise the status waits for frame pairing.
-                if (Ctx.Type < 0 || Names.StatusType[type] == Ctx.Type) { Use(Ctx); Place(Ctx, type, st, disp); return; }
+                if (Ctx.Type < 0 || Names.StatusType[type] == Ctx.Type) { Use(Ctx); Place(Ctx, type, disp, raw); return; }
             }
             var oth = OtherSource();
-            if (oth != null) { Use(oth); Place(oth, type, st, disp); return; }
+            if (oth != null) { Use(oth); Place(oth, type, disp, raw); return; }
             // Unplaced statuses enter the no-source totals at once, and pairing in Settle moves
             // them out again.
-            Loose[type] += st;
-            LooseRaw[type] += disp;
-            Pending.Add(new Unplaced { Type = type, Disp = st, Raw = disp });
+            Loose[type] += disp;
+            LooseRaw[type] += raw;
+            Pending.Add(new Unplaced { Type = type, Disp = disp, Raw = raw });
             if (Ctx != null && FirstTime("mismatch", Ctx.Name, Names.Status[type])) Plugin.L.LogInfo($"Status {Names.Status[type]} arrived inside {Ctx.Name} ({(Ctx.Type >= 0 ? Names.Damage[Ctx.Type] : "any")}) and was not credited to it");
             Trace(type, stacks);
         }
