@@ -278,10 +278,10 @@ namespace DamageTracker
 
         static void PatchSearched(string what, string key, Func<List<MethodBase>> search, Type patch)
         {
-            List<MethodBase> t;
+            List<MethodBase> targets;
             // The classes are recorded under the key before any patch is applied, so Real.Is(o,
             // key) already works on the first call.
-            try { t = new List<MethodBase>(Real.For(key, search())); }
+            try { targets = new List<MethodBase>(Real.For(key, search())); }
             catch (Exception e) { Plugin.L.LogWarning(what + " hooks failed: " + e.Message); return; }
             // Searched hooks take no Postfix; their patch classes provide only a Prefix and a
             // Finalizer.
@@ -289,13 +289,13 @@ namespace DamageTracker
             // This counts only failed patches. Methods refused by Claim are not counted, and only
             // the first five failures are logged one by one.
             int skipped = 0;
-            foreach (var m in t)
+            foreach (var m in targets)
             {
                 if (!NativeCode.Claim(m, what + " search")) { continue; }
                 try { harmony.Patch(m, prefix: pre, finalizer: fin); }
                 catch (Exception e) { if (skipped++ < 5) { Plugin.L.LogWarning(what + " hook " + m.DeclaringType?.Name + "." + m.Name + " failed: " + e.Message); } }
             }
-            if (skipped > 0) { Plugin.L.LogWarning(what + " hooks: " + skipped + " of " + t.Count + " could not be applied"); }
+            if (skipped > 0) { Plugin.L.LogWarning(what + " hooks: " + skipped + " of " + targets.Count + " could not be applied"); }
         }
 
         /// <summary>The class a hook patched, compared with the class the game actually handed it.
@@ -489,11 +489,11 @@ namespace DamageTracker
                     IntPtr rf = RtlLookupFunctionEntry((ulong)code.ToInt64(), out image, IntPtr.Zero);
                     // A function with no unwind entry is reported as 0 rather than -1.
                     if (rf == IntPtr.Zero) { return 0; }
-                    uint begin = (uint)Marshal.ReadInt32(rf);
+                    int begin = Marshal.ReadInt32(rf);
                     int end = Marshal.ReadInt32(rf, 4);
                     // For example, a start of 0x1000 and an end of 0x1040 give 64 bytes, which
                     // just reaches MinBytes.
-                    return end - (int)begin;
+                    return end - begin;
                 }
                 catch (Exception) { return -1; }
             }
