@@ -95,7 +95,7 @@ internal static class Hud
         Draw(idle);
         // Set only while idle and the pointer is over the panel or dragging it. Every path that
         // hides the panel clears it.
-        UiBlock.Set(1, idle && (hovered || dragging));
+        UiBlock.Set(UiBlock.Hud, idle && (hovered || dragging));
         Perf.Add(Sec.HudDraw, t0);
 
         if (draw0 != 0)
@@ -110,7 +110,7 @@ internal static class Hud
     {
         // Unlike Release, this ends a drag without writing the anchor back.
         dragging = hovered = lockShown = false;
-        UiBlock.Set(1, false);
+        UiBlock.Set(UiBlock.Hud, false);
     }
 
     private static void Mouse(Event e, bool idle)
@@ -171,7 +171,7 @@ internal static class Hud
     {
         if (dragging) EndDrag();
         hovered = lockShown = false;
-        UiBlock.Set(1, false);
+        UiBlock.Set(UiBlock.Hud, false);
     }
 
     // The first frame of a run rebuilds and measures the whole panel, which is the single slowest
@@ -293,7 +293,7 @@ internal static class Hud
         }
         // Rows are capped by the MaxRows setting and by the 24 slots Rows holds.
         nRows = Mathf.Min(Sorted.Count, Mathf.Min(Settings.MaxRows.Value, Rows.Length));
-        bool bapTotal = Settings.BarBasis.Value == "Share of total";
+        bool byShare = Settings.BarBasis.Value == "Share of total";
         // The shares must sum to 100, so they come from the whole table, not the rows that fit.
         if (nRows > 0) barMax = byDps ? Sorted[0].Dps : Sorted[0].Total;
         for (int i = 0; i < nRows; i++)
@@ -316,7 +316,7 @@ internal static class Hud
                 Total = Fmt.Num(s.Total),
                 Dps = Fmt.Num(s.Dps),
                 Pct = Fmt.Pct(pct),
-                Fill = bapTotal ? (float)(pct / 100.0) : (barMax > 0 ? (float)(key / barMax) : 0f),
+                Fill = byShare ? (float)(pct / 100.0) : (barMax > 0 ? (float)(key / barMax) : 0f),
                 Crit = s.Kind == Kind.Weapon && s.Hits > 0 ? Fmt.Pct(s.Crits * 100.0 / s.Hits) : ""
             };
         }
@@ -383,7 +383,7 @@ internal static class Hud
         }
         nStat = Mathf.Min(list.Count, Mathf.Min(Settings.StatusRows.Value, SRows.Length));
         double barMax = nStat > 0 ? (byRate ? list[0].StackRate : list[0].Applied) : 0;
-        bool bapTotal = Settings.StatusBarBasis.Value == "Share of total";
+        bool byShare = Settings.StatusBarBasis.Value == "Share of total";
         float secs = Mathf.Max(1f, Tracker.Clock);
         statSub = "Total: " + Fmt.Num(statTotal) + "  ·  APS: " + Fmt.Num(statTotal / secs);
         for (int i = 0; i < nStat; i++)
@@ -407,7 +407,7 @@ internal static class Hud
                 Stacks = Fmt.Num(s.Applied),
                 Rate = Fmt.Num(s.StackRate),
                 Pct = Fmt.Pct(pct),
-                Fill = bapTotal ? (float)(pct / 100.0) : (barMax > 0 ? (float)(key / barMax) : 0f),
+                Fill = byShare ? (float)(pct / 100.0) : (barMax > 0 ? (float)(key / barMax) : 0f),
                 Mix = mix,
                 Type = s.Type,
                 Col = ChipColor(s),
@@ -478,19 +478,19 @@ internal static class Hud
         // The opacity setting is folded into GUI.color and restored after drawing.
         UnityEngine.GUI.color = new Color(guiW.r, guiW.g, guiW.b, guiW.a * Gfx.Alpha);
 
-        Texture root = Icons.DecoTex(Deco.Fade);
+        Texture fade = Icons.DecoTex(Deco.Fade);
         // Under half the background slider is the watermark's opacity; above half a solid fill
         // comes in under it.
         float back = Settings.BackgroundOpacity.Value;
         // With the slider at 0.75 the solid fill is 0.5 and the watermark shade clamps to 1. At
         // 0.3 there is no fill and the shade is 0.54.
-        float fillFill = Mathf.Clamp01((back - 0.5f) * 2f);
+        float solidFill = Mathf.Clamp01((back - 0.5f) * 2f);
         float shade = Mathf.Clamp01(back * 1.8f);
         Rect panelRim = new Rect(x - 4f, y + headH, w + 8f, total - headH + 4f);
-        if (root != null)
+        if (fade != null)
         {
-            if (fillFill > 0f) Gfx.Fill(panelRim, new Color(0, 0, 0, fillFill));
-            Gfx.Tex(new Rect(x - 4f, y + headH, w * 1.35f, total - headH + 4f), root, new Color(0, 0, 0, shade));
+            if (solidFill > 0f) Gfx.Fill(panelRim, new Color(0, 0, 0, solidFill));
+            Gfx.Tex(new Rect(x - 4f, y + headH, w * 1.35f, total - headH + 4f), fade, new Color(0, 0, 0, shade));
         }
         else Gfx.Fill(panelRim, new Color(0, 0, 0, back));
         Bracket(x, y, headH);

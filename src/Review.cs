@@ -396,7 +396,7 @@ namespace DamageTracker
                 return;
             }
             blocking = on;
-            UiBlock.Set(0, on);
+            UiBlock.Set(UiBlock.Review, on);
         }
 
         private static void Open()

@@ -114,7 +114,7 @@ namespace DamageTracker
             {
                 for (int x = 0; x < s; x++)
                 {
-                    px[r * s + x] = new Color32(255, 255, 255, (byte)(Mathf.Clamp01(cover(x + 0.5f, (float)r + 0.5f)) * 255));
+                    px[r * s + x] = new Color32(255, 255, 255, (byte)(Mathf.Clamp01(cover(x + 0.5f, r + 0.5f)) * 255));
                 }
             }
 
@@ -194,10 +194,10 @@ namespace DamageTracker
             hi.a = 0.55f;
             // Both bands are at least n tall so their notch fits. With height 20 and n 4 they are
             // 16 and 10 tall, so the top 10 pixels get both overlays at alpha 0.55.
-            float todo = Mathf.Max(n, r.height * 0.8f);
-            float todo1 = Mathf.Max(n, r.height * 0.5f);
-            NotchFill(new Rect(r.x, r.y, r.width, todo), n, hi);
-            NotchFill(new Rect(r.x, r.y, r.width, todo1), n, hi);
+            float tallBand = Mathf.Max(n, r.height * 0.8f);
+            float shortBand = Mathf.Max(n, r.height * 0.5f);
+            NotchFill(new Rect(r.x, r.y, r.width, tallBand), n, hi);
+            NotchFill(new Rect(r.x, r.y, r.width, shortBand), n, hi);
         }
 
         // The gradient textures are opaque; alpha goes on the call instead.
