@@ -212,11 +212,11 @@ internal static class Icons
       return;
     }
     // Slot icons are greyed so that the GUI tint can colour them.
-    var t2 = Bake(j.Sprite, false);
-    if (t2 == null) { Tracker.LogOnce("nobake:slot" + j.Slot, "Could not copy the icon for " + (Ico)j.Slot); return; }
+    var tex = Bake(j.Sprite, false);
+    if (tex == null) { Tracker.LogOnce("nobake:slot" + j.Slot, "Could not copy the icon for " + (Ico)j.Slot); return; }
     if (j.Rank < HaveRank[j.Slot])
     {
-      Game[j.Slot] = new Icon { Tex = t2 };
+      Game[j.Slot] = new Icon { Tex = tex };
       HaveRank[j.Slot] = j.Rank;
     }
     Plugin.L.LogInfo("Icon " + (Ico)j.Slot + " = game sprite " + j.Sprite.name);
@@ -332,8 +332,7 @@ internal static class Icons
   {
     for (int i = 0; i < Slots; i++)
       if (GameNames[i].Length > 0 && QueuedRank[i] > 0) return false;
-    GameController.EGameState st = Tracker.State;
-    bool offPlay = st is GameController.EGameState.MainMenu or GameController.EGameState.DropPod;
+    bool offPlay = Tracker.State is GameController.EGameState.MainMenu or GameController.EGameState.DropPod;
     // Outside the menu and the drop pod, a missing reward background does not count as unfinished
     // work.
     for (int d = 0; d < DecoQueued.Length; d++) if (!DecoQueued[d] && (d != (int)Deco.Reward || offPlay)) return false;
@@ -519,7 +518,7 @@ internal static class Icons
         return new[] { Seg(2.4f, 5.2f, 12.6f, 5.2f, 2f), Seg(9.8f, 2.4f, 12.8f, 5.2f, 2f), Seg(9.8f, 8f, 12.8f, 5.2f, 2f),
           Seg(13.6f, 10.8f, 3.4f, 10.8f, 2f), Seg(6.2f, 8f, 3.2f, 10.8f, 2f), Seg(6.2f, 13.6f, 3.2f, 10.8f, 2f) };
       case Ico.Crit: // burst
-        return Join(new[] { Disc(8f, 8f, 1.9f) }, Rays(8f, 8f, 3.2f, 7.4f, 8, 1.9f, 0.39269908f));
+        return Join(new[] { Disc(8f, 8f, 1.9f) }, Rays(8f, 8f, 3.2f, 7.4f, 8, 1.9f, Mathf.PI / 8));
       case Ico.SuperCrit: // target with burst
         return Join(new[] { Ring(8f, 8f, 6.2f, 1.9f), Disc(8f, 8f, 1.6f) }, Rays(8f, 8f, 2.8f, 4.6f, 4, 1.8f, 0));
       case Ico.Dot: // timer
@@ -568,15 +567,15 @@ internal static class Icons
   {
     Prim[] shape = Shape(which);
     const int W = 48;
-    const float S = 0.33333334f; // grid units per pixel: 16 units over 48 px
-    var px = new Color32[48 * W];
-    for (int y = 0; y < 48; y++)
+    const float S = 16f / W; // grid units per pixel: 16 units over 48 px
+    var px = new Color32[W * W];
+    for (int y = 0; y < W; y++)
     {
       // Texture row 0 is the bottom of the texture, so grid y is flipped and runs downward like
       // the shape coordinates. The grey goes from about 254 at the top to about 219 at the bottom.
       float yu = 16f - ((y + 0.5f) * S);
       byte gray = (byte)(255 - (int)(36f * (yu / 16f)));
-      for (int x = 0; x < 48; x++)
+      for (int x = 0; x < W; x++)
       {
         float xu = (x + 0.5f) * S;
         // Union of drawn shapes, minus cutouts; each judged on its own edge.
@@ -594,15 +593,14 @@ internal static class Icons
         px[y * W + x] = new Color32(gray, gray, gray, (byte)(cov * 255));
       }
     }
-    var tex = new Texture2D(48, 48, TextureFormat.ARGB32, false);
+    var tex = new Texture2D(W, W, TextureFormat.ARGB32, false);
     tex.SetPixels32(px);
     tex.Apply();
     tex.filterMode = FilterMode.Bilinear;
     tex.wrapMode = TextureWrapMode.Clamp;
     tex.hideFlags = HideFlags.HideAndDontSave;
     IL2CPP.il2cpp_gchandle_new(tex.Pointer, false);
-    var icon = new Icon { Tex = tex };
-    return icon;
+    return new Icon { Tex = tex };
   }
 
   // Signed distance, negative inside. Ring and strokes use the line's middle.

@@ -49,29 +49,29 @@ namespace DamageTracker
             HeadC = Settings.Parse(Settings.HeaderColor, new Color(1f, 0.69f, 0f));
             // Column and small text use 80 percent of the number size, at least 8 before scaling:
             // a number size of 15 gives 12, and 18 at scale 1.5.
-            int kn = S(Mathf.Max(8, Settings.NumberSize.Value * 4 / 5));
+            int kc = S(Mathf.Max(8, Settings.NumberSize.Value * 4 / 5));
             int kb = S(Settings.BodySize.Value);
-            int kn2 = S(Settings.NumberSize.Value);
+            int kn = S(Settings.NumberSize.Value);
             int kh = S(Settings.HeaderSize.Value);
 
             Body = Make(kb, TextAnchor.MiddleLeft, BodyC);
             BodyD = Make(kb, TextAnchor.MiddleLeft, Color.black);
-            Num = Make(kn2, TextAnchor.MiddleRight, NumC);
-            NumD = Make(kn2, TextAnchor.MiddleRight, Color.black);
+            Num = Make(kn, TextAnchor.MiddleRight, NumC);
+            NumD = Make(kn, TextAnchor.MiddleRight, Color.black);
             Head = Make(kh, TextAnchor.MiddleLeft, HeadC);
             HeadD = Make(kh, TextAnchor.MiddleLeft, Color.black);
             HeadK = Make(kh, TextAnchor.MiddleLeft, Gfx.Ink);
-            NumK = Make(kn2, TextAnchor.MiddleRight, Gfx.Ink);
+            NumK = Make(kn, TextAnchor.MiddleRight, Gfx.Ink);
             Cen = Make(S(Settings.HeaderSize.Value - 2), TextAnchor.MiddleCenter, HeadC);
             CenK = Make(S(Settings.HeaderSize.Value - 2), TextAnchor.MiddleCenter, Gfx.Ink);
             Big = Make(S(Settings.HeaderSize.Value * 2), TextAnchor.MiddleCenter, BodyC);
             BigD = Make(S(Settings.HeaderSize.Value * 2), TextAnchor.MiddleCenter, Color.black);
-            ColL = Make(kn, TextAnchor.MiddleLeft, HeadC);
-            ColLD = Make(kn, TextAnchor.MiddleLeft, Color.black);
-            ColR = Make(kn, TextAnchor.MiddleRight, HeadC);
-            ColRD = Make(kn, TextAnchor.MiddleRight, Color.black);
-            Small = Make(kn, TextAnchor.MiddleLeft, BodyC);
-            SmallD = Make(kn, TextAnchor.MiddleLeft, Color.black);
+            ColL = Make(kc, TextAnchor.MiddleLeft, HeadC);
+            ColLD = Make(kc, TextAnchor.MiddleLeft, Color.black);
+            ColR = Make(kc, TextAnchor.MiddleRight, HeadC);
+            ColRD = Make(kc, TextAnchor.MiddleRight, Color.black);
+            Small = Make(kc, TextAnchor.MiddleLeft, BodyC);
+            SmallD = Make(kc, TextAnchor.MiddleLeft, Color.black);
         }
 
         private int S(int size)
@@ -240,7 +240,7 @@ namespace DamageTracker
 
         private void DrawNow(Rect r, string text, GUIStyle main, GUIStyle dark)
         {
-            long draw = Perf.T();
+            long t0 = Perf.T();
             // Shadow or outline: the dark style drawn at eight offsets around the label, then the label.
             if (Effect != 0 && dark != null)
             {
@@ -264,7 +264,7 @@ namespace DamageTracker
             }
 
             Lbl(r, text, main);
-            Perf.Sub(Sec.HudText, draw);
+            Perf.Sub(Sec.HudText, t0);
         }
     }
 }
