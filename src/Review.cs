@@ -630,9 +630,9 @@ namespace DamageTracker
                     return false;
                 }
             }
-            // With Data, the state also needs Present slot 2 or 3 set. Otherwise the label falls
-            // back to Custom.
-            return D == null || D.Present[2] || D.Present[3];
+            // With Data, the state also needs the Hazard or Untracked slot of Present set. Otherwise
+            // the label falls back to Custom.
+            return D == null || D.Present[(int)Kind.Hazard] || D.Present[(int)Kind.Untracked];
         }
 
         private static bool Filtered
@@ -875,12 +875,12 @@ namespace DamageTracker
                 {
                     continue;
                 }
-                int t = (int)r.Kind;
+                int kind = (int)r.Kind;
                 // Present marks every kind that has a used source, filtered out or not, so the
                 // filter chips can still offer the hidden kinds.
-                if (t >= 0 && t < 6)
+                if (kind >= 0 && kind < 6)
                 {
-                    d.Present[t] = true;
+                    d.Present[kind] = true;
                 }
                 if (!Shows(r))
                 {
@@ -1037,12 +1037,12 @@ namespace DamageTracker
                 };
                 // ReachT is the first sample at the stage's highest Threat. With no Threat at all
                 // it falls back to the stage start just below.
-                for (int y = start; y < k; y++)
+                for (int i = start; i < k; i++)
                 {
-                    if (S[y].Threat > sg.Threat)
+                    if (S[i].Threat > sg.Threat)
                     {
-                        sg.Threat = S[y].Threat;
-                        sg.ReachT = S[y].T;
+                        sg.Threat = S[i].Threat;
+                        sg.ReachT = S[i].T;
                     }
                 }
                 if (sg.Threat == 0)
@@ -1185,17 +1185,17 @@ namespace DamageTracker
             // out of 10,000 is 30%, so it qualifies.
             if (sumAll > 0.0 && byType[top] / sumAll >= 0.25)
             {
-                double overt = 0.0;
+                double dotTotal = 0.0;
                 int who = -1;
                 foreach (int i in d.Order)
                 {
                     SourceRec r = run.Sources[i];
-                    // overt counts only damage-over-time sources of that same type. At half or
+                    // dotTotal counts only damage-over-time sources of that same type. At half or
                     // more of the type's damage, the lead mentions ticks, provided the type has a
                     // tick word.
                     if (r.Kind == Kind.Dot && r.Type == top)
                     {
-                        overt += r.Total;
+                        dotTotal += r.Total;
                     }
                     // The focused source is the biggest one whose mix is more than half this type.
                     if (who < 0 && d.Mix[i][top] > 0.5)
@@ -1203,7 +1203,7 @@ namespace DamageTracker
                         who = i;
                     }
                 }
-                double overOf = byType[top] > 0.0 ? overt / byType[top] : 0.0;
+                double dotShare = byType[top] > 0.0 ? dotTotal / byType[top] : 0.0;
                 string word = StatusWord(top);
                 Finding f = new Finding
                 {
@@ -1211,8 +1211,8 @@ namespace DamageTracker
                     Tint = Names.DamageColor[top],
                     Title = Names.Damage[top] + " Build",
                     Focus = who,
-                    Lead = Names.Damage[top] + " did " + Fmt.Share(byType[top] / sumAll) + " of all damage" + (overOf >= 0.5 && word != null ? "," : "."),
-                    Rest = overOf >= 0.5 && word != null ? "over half of it as " + word + " ticks." : "",
+                    Lead = Names.Damage[top] + " did " + Fmt.Share(byType[top] / sumAll) + " of all damage" + (dotShare >= 0.5 && word != null ? "," : "."),
+                    Rest = dotShare >= 0.5 && word != null ? "over half of it as " + word + " ticks." : "",
                 };
                 int n = 0;
                 foreach (int i in d.Order)
@@ -1227,9 +1227,9 @@ namespace DamageTracker
                     f.Rows.Add(new string[] { Fmt.Full(r.Total), r.Name });
                     n++;
                 }
-                if (word != null && overt > 0.0)
+                if (word != null && dotTotal > 0.0)
                 {
-                    f.Note = word + " ticks did " + Fmt.Share(overOf) + " of all " + Names.Damage[top] + " damage.";
+                    f.Note = word + " ticks did " + Fmt.Share(dotShare) + " of all " + Names.Damage[top] + " damage.";
                 }
                 d.Finds.Add(f);
             }
@@ -2380,21 +2380,21 @@ namespace DamageTracker
 
                 Rect track = R(LX, yy, LW, rowH);
                 double localMax = lmax;
-                // localHover ends as this lane's peak sample in view, with ties going to the
+                // peakK ends as this lane's peak sample in view, with ties going to the
                 // earliest. It places the dot and the peak label.
-                int localHover = i0;
+                int peakK = i0;
                 for (int k = i0; k <= i1; k++)
                 {
-                    if (LaneValue(j, k) > LaneValue(j, localHover))
+                    if (LaneValue(j, k) > LaneValue(j, peakK))
                     {
-                        localHover = k;
+                        peakK = k;
                     }
                 }
                 if (laneScale == 1)
                 {
                     // With its own scale, a lane is rounded up from its own peak. The tiny floor
                     // keeps an all-zero lane from dividing by zero.
-                    localMax = Nice(Math.Max(1e-6, LaneValue(j, localHover)));
+                    localMax = Nice(Math.Max(1e-6, LaneValue(j, peakK)));
                 }
                 float bh = 40f * u;
                 float baseY = track.y + (rowH - 4f) * u;
@@ -2403,22 +2403,22 @@ namespace DamageTracker
                 {
                     bufA[c++] = new Vector2(Mathf.Clamp(x(D.T[k]), track.x, track.xMax), baseY - bh * (float)(LaneValue(j, k) / localMax));
                 }
-                Color coll = D.Col[j];
+                Color col = D.Col[j];
                 float fade = damp ? 0.3f : 1f;
                 Gfx.Fill(new Rect(track.x, baseY, track.width, 1f), new Color(1f, 1f, 1f, 0.08f));
-                Gfx.Area(bufA, c, baseY, A(coll, (emph ? 0.22f : 0.12f) * fade));
-                Gfx.Lines(bufA, c, A(coll, fade), (emph ? 2.5f : 2f) * u);
-                float xm = x(D.T[localHover]);
-                float ym = baseY - bh * (float)(LaneValue(j, localHover) / localMax);
-                if (LaneValue(j, localHover) > 0.0 && xm >= track.x && xm <= track.xMax)
+                Gfx.Area(bufA, c, baseY, A(col, (emph ? 0.22f : 0.12f) * fade));
+                Gfx.Lines(bufA, c, A(col, fade), (emph ? 2.5f : 2f) * u);
+                float xm = x(D.T[peakK]);
+                float ym = baseY - bh * (float)(LaneValue(j, peakK) / localMax);
+                if (LaneValue(j, peakK) > 0.0 && xm >= track.x && xm <= track.xMax)
                 {
                     Gfx.Disc(new Vector2(xm, ym), 5f * u, A(PanelBg, fade));
-                    Gfx.Disc(new Vector2(xm, ym), 3.5f * u, A(coll, fade));
+                    Gfx.Disc(new Vector2(xm, ym), 3.5f * u, A(col, fade));
                     // The peak label is hidden while the pointer is over the plot or another
                     // source is focused.
                     if (hover < 0 && !damp)
                     {
-                        string pk = "Peak: " + LaneText(LaneValue(j, localHover));
+                        string pk = "Peak: " + LaneText(LaneValue(j, peakK));
                         T(new Rect(Mathf.Min(xm + 8f * u, track.xMax - 70f * u), Mathf.Max(track.y, ym - 18f * u), 80f * u, 14f * u), pk, 11f, Txt.Dim, TextAnchor.MiddleLeft);
                     }
                 }
@@ -2427,7 +2427,7 @@ namespace DamageTracker
                 {
                     float hym = baseY - bh * (float)(LaneValue(j, hover) / localMax);
                     Gfx.Disc(new Vector2(x(D.T[hover]), hym), 4.5f * u, PanelBg);
-                    Gfx.Disc(new Vector2(x(D.T[hover]), hym), 3.2f * u, coll);
+                    Gfx.Disc(new Vector2(x(D.T[hover]), hym), 3.2f * u, col);
                 }
 
                 // Without hover, the value column shows the source's share of shown damage.
@@ -3092,9 +3092,8 @@ namespace DamageTracker
         private static void Top(Run run)
         {
             // The title hugs its measured width.
-            float ps = Fs(24f);
             string title = "Run Review";
-            float tw = Txt.Width(title, 1, (int)ps);
+            float tw = Txt.Width(title, 1, Fs(24f));
             Rect left = new Rect(ox + 24f * u, oy + 14f * u, tw + 66f * u, 40f * u);
             Gfx.AmberBar(left, 14f * u);
             Icons.Draw(new Rect(left.x + 16f * u, left.y + 10f * u, 20f * u, 20f * u), Ico.Depth, Gfx.Ink);
@@ -3137,11 +3136,11 @@ namespace DamageTracker
                 // The header line shrinks to fit the space before the tabs, never below 9. It is
                 // measured again at the final size so the stripe starts right after it.
                 float avail = hTo - hx - 24f * u;
-                float um = Txt.Width(line, 0, Fs(14f));
-                float sz = um > avail ? Mathf.Max(9f, 14f * avail / um) : 14f;
-                um = Txt.Width(line, 0, Fs(sz));
-                T(new Rect(hx, oy + 14f * u, um + 4f, 40f * u), line, sz, Txt.Dim, TextAnchor.MiddleLeft);
-                hx += um + 14f * u;
+                float lineW = Txt.Width(line, 0, Fs(14f));
+                float sz = lineW > avail ? Mathf.Max(9f, 14f * avail / lineW) : 14f;
+                lineW = Txt.Width(line, 0, Fs(sz));
+                T(new Rect(hx, oy + 14f * u, lineW + 4f, 40f * u), line, sz, Txt.Dim, TextAnchor.MiddleLeft);
+                hx += lineW + 14f * u;
             }
             Rect stripe = new Rect(hx, oy + 28f * u, hTo - 6f * u - hx, 12f * u);
             // The stripe is only drawn when more than 20 px are left.
@@ -3806,13 +3805,13 @@ namespace DamageTracker
             }
 
             // a tilted name label only where there is room
-            int labelX = -1;
+            int hotCluster = -1;
             for (int q = 0; q < clusters.Count; q++)
             {
                 // The last hovered cluster wins, matching the one drawn on top.
                 if (Hot(new Rect(clusters[q].X - 10f * u, evArea.y + 2f * u, 20f * u, 20f * u)))
                 {
-                    labelX = q;
+                    hotCluster = q;
                 }
             }
             float last = -999f;
@@ -3833,7 +3832,7 @@ namespace DamageTracker
                 // restored right after each label.
                 Matrix4x4 saved = GUI.matrix;
                 GuiXform.RotateAroundPivot(-35f, pivot);
-                T(new Rect(pivot.x, pivot.y - 16f * u, 260f * u, 16f * u), txt, 12f, q == labelX ? Color.white : Txt.Main, TextAnchor.MiddleLeft);
+                T(new Rect(pivot.x, pivot.y - 16f * u, 260f * u, 16f * u), txt, 12f, q == hotCluster ? Color.white : Txt.Main, TextAnchor.MiddleLeft);
                 GUI.matrix = saved;
             }
 
@@ -3843,7 +3842,7 @@ namespace DamageTracker
             {
                 Cluster c = clusters[q];
                 Rect r = new Rect(c.X - 10f * u, evArea.y + 2f * u, 20f * u, 20f * u);
-                bool hot = q == labelX;
+                bool hot = q == hotCluster;
                 IconBox(r, Icons.Get(KindIcon(c.Top.Kind)), KindColor(c.Top.Kind), hot, KindColor(c.Top.Kind));
                 if (c.Evs.Count > 1)
                 {
@@ -4037,7 +4036,7 @@ namespace DamageTracker
             }
 
             // axis ticks
-            AxisTicks(R(CX, CX, PW, 16f), xOf, plot);
+            AxisTicks(R(CX, 558f, PW, 16f), xOf, plot);
             T(R(516f, 606f, 1040f, 16f), "Hover the graph for exact values, or hover an icon or Depth tag to see what happened there. Mouse wheel zooms and Home resets.", 11f, Txt.Faint);
         }
         #endregion
@@ -4184,8 +4183,8 @@ namespace DamageTracker
         // The name, with the part that is only noise to a reader dropped.
         private static string EvLabel(Ev ev)
         {
-            string t = ev.Text ?? "", k = ev.Kind;
-            switch (k)
+            string t = ev.Text ?? "";
+            switch (ev.Kind)
             {
                 case "weapon": return After(t, "New Weapon: ", "New weapon: ") ?? t;
                 case "artifact": return After(t, "Artifact: ") ?? t;
