@@ -2192,9 +2192,7 @@ namespace DamageTracker
                     spanNextB = sg.T1;
                     if (Clicked(r))
                     {
-                        // Zooming to a Depth always shows at least 10 s, ending at the run's end at the latest.
-                        v1 = Mathf.Min(Mathf.Max(sg.T1, sg.T0 + 10f), D.Dur);
-                        v0 = Mathf.Max(0f, Mathf.Min(sg.T0, v1 - 10f));
+                        ZoomTo(sg);
                     }
                 }
             }
@@ -2290,8 +2288,7 @@ namespace DamageTracker
                     ShowTip(StageTip(sg), head);
                     if (Clicked(head))
                     {
-                        v1 = Mathf.Min(Mathf.Max(sg.T1, sg.T0 + 10f), D.Dur);
-                        v0 = Mathf.Max(0f, Mathf.Min(sg.T0, v1 - 10f));
+                        ZoomTo(sg);
                     }
                 }
             }
@@ -3949,8 +3946,7 @@ namespace DamageTracker
                     ShowTip(StageTip(sg), tag);
                     if (Clicked(tag))
                     {
-                        v1 = Mathf.Min(Mathf.Max(sg.T1, sg.T0 + 10f), D.Dur);
-                        v0 = Mathf.Max(0f, Mathf.Min(sg.T0, v1 - 10f));
+                        ZoomTo(sg);
                     }
                 }
             }
@@ -4057,6 +4053,13 @@ namespace DamageTracker
             // The wheel is used up here, so nothing else drawn after this reacts to the same
             // notch.
             wh = 0f;
+        }
+
+        // Zooming to a Depth always shows at least 10 s, ending at the run's end at the latest.
+        private static void ZoomTo(StageInfo sg)
+        {
+            v1 = Mathf.Min(Mathf.Max(sg.T1, sg.T0 + 10f), D.Dur);
+            v0 = Mathf.Max(0f, Mathf.Min(sg.T0, v1 - 10f));
         }
 
         private static string ThreatReach(StageInfo sg)
